@@ -54,11 +54,47 @@ namespace KDirSign4Lib
         #region C# specific code
 
         /// <summary>
-        /// Relative file name, so it resolves against the process working directory.
+        /// The settings files where <see cref="CoreLib.Signer"/> puts them.
         /// </summary>
-        public static String tsaConfigName { get; } = "tsaconf.ini";
+        public static String tsaConfigName => CoreLib.Signer.TsaSettingsFile;
 
-        public static String userConfigName { get; } = "usrconf.ini";
+        public static String userConfigName => CoreLib.Signer.UserSettingsFile;
+
+        /// <summary>
+        /// The file of that name beside the application.
+        /// </summary>
+        public static String appDirFile(String name) => Path.Combine(AppContext.BaseDirectory, name);
+
+        public static X509Certificate convert(Xca.X509Certificate2 cert) => Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(cert);
+
+        /// <summary>
+        /// The certificate with that thumbprint in the current user's personal store, or null.
+        /// </summary>
+        public static Xca.X509Certificate2 getCertByThumbprint(String thumbprint)
+        {
+            if (String.IsNullOrEmpty(thumbprint)) return null;
+            using var store = new Xca.X509Store(Xca.StoreName.My, Xca.StoreLocation.CurrentUser);
+            store.Open(Xca.OpenFlags.ReadOnly);
+            var found = store.Certificates.Find(Xca.X509FindType.FindByThumbprint, thumbprint, false);
+            return found.Count > 0 ? found[0] : null;
+        }
+
+        /// <summary>
+        /// Lets the user pick a certificate with a private key from the current user's personal
+        /// store; null when cancelled. Without the Windows dialog, the only such certificate.
+        /// </summary>
+        public static Xca.X509Certificate2 pickCert()
+        {
+            using var store = new Xca.X509Store(Xca.StoreName.My, Xca.StoreLocation.CurrentUser);
+            store.Open(Xca.OpenFlags.ReadOnly);
+            var withKey = new Xca.X509Certificate2Collection(store.Certificates.Where(c => c.HasPrivateKey).ToArray());
+#if WINDOWS
+            var picked = Xca.X509Certificate2UI.SelectFromCollection(withKey, "Výběr certifikátu", "Vyberte podepisovací certifikát", Xca.X509SelectionFlag.SingleSelection);
+#else
+            var picked = withKey;
+#endif
+            return picked.Count == 1 ? picked[0] : null;
+        }
 
         public static List<X509Certificate> getBcChain(Xca.X509Certificate2 cert)
         {

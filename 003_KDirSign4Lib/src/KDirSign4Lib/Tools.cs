@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -21,11 +22,22 @@ namespace KDirSign4Lib
             return string.Join("", bytes.Select(b => b.ToString("x2")));
         }
 
+        public static byte[] fileSHA512(string file)
+        {
+            using var stream = File.OpenRead(file);
+            return System.Security.Cryptography.SHA512.HashData(stream);
+        }
+
         public static FSharpFunc<string, string> fileSHA512str { 
             get { return FSharpFunc<string, string>.FromConverter(file => formatHash(fileSHA512(file))); }
         }
         
         public static Regex DATE_REGEX { get; } = new Regex(@"(\d+)\.(\d+)\.(\d+)", RegexOptions.Compiled);
+
+        /// <summary>
+        /// Day.month.year, the form that parseDate reads back.
+        /// </summary>
+        public static string DATE_FORMAT { get; } = "d.M.yyyy";
 
         public static DateTime AZI_START_DATE { get; } = new DateTime(2020, 3, 1);
         public static DateTime UOZI_END_DATE { get; } = new DateTime(2025, 10, 14);
@@ -62,7 +74,20 @@ namespace KDirSign4Lib
             internal FSharpEvent<PropertyChangedEventHandler, PropertyChangedEventArgs> ev = new FSharpEvent<PropertyChangedEventHandler, PropertyChangedEventArgs> ();
             internal string _relPath;
             internal string _hash = "";
-            
+
+            public FileHash(string fullPath, string relPath)
+            {
+                this.fullPath = fullPath;
+                _relPath = relPath;
+            }
+
+            public string RelativePath => _relPath;
+
+            public event PropertyChangedEventHandler PropertyChanged
+            {
+                add { ev.Publish.AddHandler(value); }
+                remove { ev.Publish.RemoveHandler(value); }
+            }
 
             public string Hash
             {
@@ -307,9 +332,38 @@ namespace KDirSign4Lib
             string r = $"{info.RelativePath};{info.Hash}";
             return r;
         }
+
+        /// <summary>
+        /// Writes the protocol of today's mode into dir and returns its path: the evidence number,
+        /// the signer and the date, then one line per file. A date the mode refuses is an error.
+        /// </summary>
+        public static string mkProtocol(FileHash[] files, string dir, string signerName, string evidenceNumber, DateTime date)
+        {
+            var mode = ZiMode.FromTodayForSignature;
+            var error = mode.ModeErrorForDate(date);
+            if (error != null)
+                throw new Exception(error.Value);
+            string path = Path.Combine(dir, mode.ProtocolName);
+            var lines = new[] {
+                $"Evidenční číslo: {evidenceNumber}",
+                $"Podepsal: {signerName}",
+                $"Datum: {formatDate(date)}",
+            }.Concat(files.Select(formatFileInfo));
+            File.WriteAllLines(path, lines, Encoding.UTF8);
+            return path;
+        }
         #endregion
 
         #region Gather info 
+        /// <summary>
+        /// Every file below dir, with its path relative to dir.
+        /// </summary>
+        public static FileHash[] directoryFileInfos(string dir) {
+            return Filesystem.filesBelow(dir)
+                .Select(f => new FileHash(f, Path.GetRelativePath(dir, f)))
+                .ToArray();
+        }
+
         public static FileHash[] gatherInfosExcluding(string dir, string[] excludedNames)
         {
             Func<FileHash, bool> filter = file => {
@@ -362,6 +416,48 @@ namespace KDirSign4Lib
             return worker;
         }
 
+        #endregion
+    
+        #region Reencoding
+        /// <summary>
+        /// Composition: the result of f goes into g.
+        /// </summary>
+        [Serializable]
+        internal sealed class bw : FSharpFunc<string, string>
+        {
+            internal readonly FSharpFunc<string, byte[]> f;
+            internal readonly FSharpFunc<byte[], string> g;
+
+            internal bw(FSharpFunc<string, byte[]> f, FSharpFunc<byte[], string> g)
+            {
+                this.f = f;
+                this.g = g;
+            }
+
+            public override string Invoke(string x) => g.Invoke(f.Invoke(x));
+        }
+
+        /// <summary>
+        /// A string as its UTF-8 bytes.
+        /// </summary>
+        [Serializable]
+        internal sealed class bu : FSharpFunc<string, byte[]>
+        {
+            internal static readonly bu dm = new bu();
+
+            public override byte[] Invoke(string s) => Encoding.UTF8.GetBytes(s);
+        }
+
+        /// <summary>
+        /// UTF-8 bytes as a string.
+        /// </summary>
+        [Serializable]
+        internal sealed class bv : FSharpFunc<byte[], string>
+        {
+            internal static readonly bv dn = new bv();
+
+            public override string Invoke(byte[] b) => Encoding.UTF8.GetString(b);
+        }
         #endregion
     }
 }

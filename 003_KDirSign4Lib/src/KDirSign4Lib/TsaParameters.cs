@@ -243,6 +243,11 @@ namespace KDirSign4Lib
             /// </summary>
             internal static String secureAsRequired = Utils.securedAsRequired;
 
+            /// <summary>
+            /// Set by CoreLib.Signer together with the secret.
+            /// </summary>
+            internal static int dd;
+
             #region Encryption.cs workflow phase 2
             /// <summary>
             /// Encrypts string with AES with <see cref="Utils.securedAsRequired"/>

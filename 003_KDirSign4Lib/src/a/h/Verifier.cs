@@ -18,13 +18,13 @@ namespace a.h {
 
         internal static readonly byte[] publicKey;
 
-        internal static readonly Regex headerRegex;
+        internal static readonly Regex headerRegex = new Regex(@"^Evidenční číslo: (.*)$");
 
-        internal static readonly Regex lineRegex;
+        internal static readonly Regex lineRegex = new Regex(@"^(.+);([0-9A-Fa-f]{128})$");
 
-        internal static readonly Regex dateRegex;
+        internal static readonly Regex dateRegex = new Regex(@"^Datum: (.*)$");
 
-        internal static readonly Regex signatureRegex;
+        internal static readonly Regex signatureRegex = new Regex(@"^Podepsal: (.*)$");
 
         internal static readonly DateTime referenceDate;
     }
