@@ -86,6 +86,8 @@ namespace Stubs
             if (context.Request.Headers["Authorization"] != expectedAuthorization)
             {
                 response.StatusCode = 401;
+                // The client asks again with its credentials on a fresh connection.
+                response.KeepAlive = false;
                 response.AddHeader("WWW-Authenticate", "Basic realm=\"TSA\"");
                 return;
             }
