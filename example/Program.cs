@@ -55,9 +55,11 @@ public static class Program
         switch (args.FirstOrDefault())
         {
             case "settings" when args.Length is 4 or 5:
-                new TsaParameters(args[2], args[3], args[1], false).Save();
-                new UserParameters(args.Length == 5 ? args[4] : "").Save();
-                return 0;
+                return CatchError(log, "", () =>
+                {
+                    new TsaParameters(args[2], args[3], args[1], false).Save();
+                    new UserParameters(args.Length == 5 ? args[4] : "").Save();
+                }) ? 1 : 0;
             case "redirect" when args.Length == 2:
                 TsaParameters.WriteRedirect(tsaConfigName, args[1]);
                 return 0;

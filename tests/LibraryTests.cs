@@ -63,6 +63,10 @@ public class LibraryTests : IDisposable
 
         var missing = TsaParameters.Load(Path.Combine(dir, "none.ini"));
         Assert.True(string.IsNullOrEmpty(missing.Url) && string.IsNullOrEmpty(missing.Password));
+
+        string noDir = Path.Combine(dir, "none");
+        Assert.ThrowsAny<IOException>(() => tsa.Save(Path.Combine(noDir, "tsa.ini")));
+        Assert.ThrowsAny<IOException>(() => new UserParameters("ABCDEF0123").Save(Path.Combine(noDir, "user.ini")));
     }
 
     [Fact]
@@ -76,5 +80,8 @@ public class LibraryTests : IDisposable
         Assert.True(loaded.WasRedirected);
         Assert.Equal(("spolecny", "heslo", "http://shared.example/"), (loaded.Username, loaded.Password, loaded.Url));
         Assert.False(TsaParameters.Load(shared).WasRedirected);
+
+        TsaParameters.WriteRedirect(local, local);
+        Assert.True(string.IsNullOrEmpty(TsaParameters.Load(local).Url));
     }
 }

@@ -166,7 +166,7 @@ namespace KDirSign4Lib
             }
 
 
-            public static TsaParameters Load(String fileName)
+            public static TsaParameters Load(String fileName, int redirectDepth = 0)
             {
                 FileIniDataParser iniReader = new FileIniDataParser();
                 try
@@ -183,9 +183,10 @@ namespace KDirSign4Lib
                     {
                         redirPath = ""; }
                     if (!String.IsNullOrWhiteSpace(redirPath)) {
-                        // A redirect file that points back to itself recurses without limit, which
-                        // ends in a stack overflow rather than the catch.
-                        TsaParameters tp = Load(redirPath);
+                        // A redirect file that points back to itself, directly or through others,
+                        // stops after a few levels and the catch yields empty settings.
+                        if (redirectDepth >= 8) throw new System.IO.InvalidDataException("Cyklické přesměrování nastavení TSA: " + fileName);
+                        TsaParameters tp = Load(redirPath, redirectDepth + 1);
                         // Only one level is flagged; the target's own redirected flag is replaced
                         // with true.
                         return new TsaParameters(tp.username, tp.password, tp.url, true);
@@ -226,9 +227,8 @@ namespace KDirSign4Lib
                 // propagates to the caller.
                 tsa["Password"] = Signer.AesCrypt.EncryptToBase64(password);
                 FileIniDataParser iniReader = new FileIniDataParser();
-                // Write failures are swallowed, so the caller cannot tell the settings were not
-                // saved.
-                try { iniReader.WriteFile(fileName, iniData, new UTF8Encoding()); } catch (Exception) { /*do nothing*/ }
+                // Write failures propagate, so the caller can tell the settings were not saved.
+                iniReader.WriteFile(fileName, iniData, new UTF8Encoding());
 
 
             }

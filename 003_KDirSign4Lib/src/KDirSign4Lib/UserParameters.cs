@@ -165,7 +165,8 @@ namespace KDirSign4Lib
                 // variable name.
                 tsa["Thumbprint"] = thumbprint;
                 FileIniDataParser iniReader = new FileIniDataParser();
-                try { iniReader.WriteFile(fileName, iniData, new UTF8Encoding()); } catch (Exception) { /*do nothing*/ }
+                // Write failures propagate, so the caller can tell the settings were not saved.
+                iniReader.WriteFile(fileName, iniData, new UTF8Encoding());
             }
     }
     }
