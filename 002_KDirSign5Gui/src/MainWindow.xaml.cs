@@ -98,7 +98,7 @@ public partial class MainWindow
 
     private void SetActiveControlsEnabled(bool enabled)
     {
-        selectDir.IsEnabled = evidenceNumber.IsEnabled = sign.IsEnabled = datePicker.IsEnabled = selectedDir.IsEnabled = enabled;
+        selectDir.IsEnabled = evidenceNumber.IsEnabled = sign.IsEnabled = datePicker.IsEnabled = selectedDir.IsEnabled = refresh.IsEnabled = enabled;
     }
 
     /// <summary>
@@ -288,9 +288,11 @@ public partial class MainWindow
             {
                 MessageBox.Show("Přetáhněte na okno aplikace přesne jeden adresář.", "Tohle nepůjde ...", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            else
+            // A drop while a folder is still being hashed is ignored, as the locked controls are.
+            else if (selectDir.IsEnabled)
             {
-                selectedDir.Text = dirs[0];
+                selectedCache = dirs[0];
+                selectedDir.Text = selectedCache;
                 StartHashingWorker();
             }
         }
@@ -310,14 +312,14 @@ public partial class MainWindow
         if (dlg.DialogResult == true)
         {
             // A redirected TSA configuration is neither replaced nor saved; the user configuration
-            // is saved after every confirmed dialog.
+            // is saved after every confirmed dialog; a failed save is logged.
             if (!tsaConfig.WasRedirected)
             {
                 tsaConfig = dlg.TSAParameters;
-                tsaConfig.Save();
+                CatchError(tsaConfig.Save);
             }
             userConfig = dlg.UserParameters;
-            userConfig.Save();
+            CatchError(userConfig.Save);
         }
     }
 
