@@ -103,7 +103,7 @@ namespace KDirSign4Lib
             Xca.X509Chain chain = Xca.X509Chain.Create();
             chain.Build(cert);
             // Chain elements come in order from the given certificate toward the root.
-            return (from root in iterateCast<Xca.X509ChainElement>(chain.ChainElements.GetEnumerator()) select convert(root.Certificate)).ToList();
+            return (from element in iterateCast<Xca.X509ChainElement>(chain.ChainElements.GetEnumerator()) select convert(element.Certificate)).ToList();
         }
 
         #endregion
@@ -167,12 +167,11 @@ namespace KDirSign4Lib
             {
                 // The Czech message says the timestamp was not issued and lists status, status
                 // text and failure info.
-                var ty = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString<Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>>>(new Microsoft.FSharp.Core.PrintfFormat<
+                var format = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString<Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>>>(new Microsoft.FSharp.Core.PrintfFormat<
                     Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>>, Microsoft.FSharp.Core.Unit, string, string, Tuple<int, string, string>>("Razítko nevydáno [status: %d]: message: %s / failInfo: %s"));
                 // GetFailInfo may be null, so failInfo then prints as an empty string.
-                Exception s = new Exception(Microsoft.FSharp.Core.FSharpFunc<int, string>.InvokeFast(ty, response.Status, response.GetStatusString(),
+                throw new Exception(Microsoft.FSharp.Core.FSharpFunc<int, string>.InvokeFast(format, response.Status, response.GetStatusString(),
                 response.GetFailInfo()?.GetString() ?? ""));
-                throw s;
             }
 
             stream.Close();

@@ -50,8 +50,7 @@ namespace KDirSign4Lib
             Func<int, int> g = n => {
                 // Each group is parsed as a short, so a group longer than short allows makes Parse
                 // throw, which is reported below as a date error and not as an overflow.
-                var result = short.Parse(m.Groups[n].Value);
-                return result;
+                return short.Parse(m.Groups[n].Value);
             };
             try {
                 // The groups are read as day.month.year; an impossible date such as 31.2.2024, or
@@ -163,13 +162,13 @@ namespace KDirSign4Lib
             /// <summary>
             /// Tags are 0 and 1, so the difference is -1, 0 or 1 and UOZI sorts before AZI.
             /// </summary>
-            public int CompareTo(ZiMode obj) { return (this == null) ? ((obj == null) ? 0 : -1) : (true ? ((obj == null) ? 1 : ((this._tag == obj._tag) ? 0 : (this._tag - obj._tag))) : 0); }
+            public int CompareTo(ZiMode obj) { return (this == null) ? ((obj == null) ? 0 : -1) : ((obj == null) ? 1 : ((this._tag == obj._tag) ? 0 : (this._tag - obj._tag))); }
             public int CompareTo(object obj) { return this.CompareTo((ZiMode)obj); }
 
             public int CompareTo(object obj, System.Collections.IComparer comp)
             {
                 ZiMode objTyped = (ZiMode)obj;
-                return (this == null) ? ((((object)objTyped) == null) ? 0 : -1) : (true ? ((((object)objTyped) == null) ? 1 : ((this._tag == objTyped._tag) ? 0 : (this._tag - objTyped._tag))) : 0);
+                return (this == null) ? ((objTyped == null) ? 0 : -1) : ((objTyped == null) ? 1 : ((this._tag == objTyped._tag) ? 0 : (this._tag - objTyped._tag)));
             }
 
             public int GetHashCode(System.Collections.IEqualityComparer comp)
@@ -194,8 +193,7 @@ namespace KDirSign4Lib
                         return false;
                     }
 
-                    var tmp1 = (ZiMode)tmp;
-                    return this._tag == tmp1._tag;
+                    return this._tag == tmp._tag;
                 }
             }
 
@@ -225,16 +223,14 @@ namespace KDirSign4Lib
             {
                 // Any tag other than 0 is treated as AZI, which may only be used from
                 // AZI_START_DATE on; dates on either start or end boundary are accepted.
-                if (!(this._tag == 0))
+                if (!IsUOZIMode)
                 {
-                    var param = AZI_START_DATE;
                     // A null result means no error for this date.
-                    return DateTime.Compare(d, AZI_START_DATE) < 0 ? FSharpOption<string>.Some($"Chyba, mód AZI použit před {formatDate(param)}") : null;
+                    return DateTime.Compare(d, AZI_START_DATE) < 0 ? FSharpOption<string>.Some($"Chyba, mód AZI použit před {formatDate(AZI_START_DATE)}") : null;
                 }
 
-                var param2 = UOZI_END_DATE;
                 if (DateTime.Compare(d, UOZI_END_DATE) > 0)
-                    return FSharpOption<string>.Some($"Chyba, mód UOZI použit po {formatDate(param2)}");
+                    return FSharpOption<string>.Some($"Chyba, mód UOZI použit po {formatDate(UOZI_END_DATE)}");
                 return null;
             }
 
@@ -242,15 +238,13 @@ namespace KDirSign4Lib
             {
                 get
                 {
-                    var x = this;
                     // The protocol, its .p7s signature and the .tsr timestamp are left out of
                     // hashing, so signing the folder does not change the hashes it signs.
-                    var result = new[] {
-                                x.ProtocolName,
-                                x.SignatureName,
-                                x.TimestampNameWithExtension(".tsr"),
-                            };
-                    return result
+                    return new[] {
+                                ProtocolName,
+                                SignatureName,
+                                TimestampNameWithExtension(".tsr"),
+                            }
                         .Select(n => n.ToLower())
                         .ToArray();
                 }
@@ -261,8 +255,7 @@ namespace KDirSign4Lib
             {
                 get
                 {
-                    var x = this;
-                    return x.IsAZIMode ? "Overeni.txt" : "Overeni_UOZI.txt";
+                    return IsAZIMode ? "Overeni.txt" : "Overeni_UOZI.txt";
                 }
             }
 
@@ -270,17 +263,13 @@ namespace KDirSign4Lib
             {
                 get
                 {
-                    var pattern = this;
-                    var protocolName = pattern.ProtocolName;
-                    return protocolName + ".p7s";
+                    return ProtocolName + ".p7s";
                 }
             }
 
             public string TimestampNameWithExtension(string ext)
             {
-                var pattern = this;
-                var signatureName = pattern.SignatureName;
-                return signatureName + ext;
+                return SignatureName + ext;
             }
             #endregion
             #region auto-generated FSharpEquals'
@@ -295,9 +284,7 @@ namespace KDirSign4Lib
                 {
                     if (obj != null)
                     {
-                        ZiMode x = this;
-                        ZiMode x2 = (ZiMode)obj;
-                        return x._tag == x2._tag;
+                        return _tag == obj._tag;
                     }
                     else
                     {
@@ -329,8 +316,7 @@ namespace KDirSign4Lib
         {
             // One line per file as relative path;hash; reading Hash here computes it if it is not
             // yet known.
-            string r = $"{info.RelativePath};{info.Hash}";
-            return r;
+            return $"{info.RelativePath};{info.Hash}";
         }
 
         /// <summary>

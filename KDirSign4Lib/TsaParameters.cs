@@ -103,14 +103,13 @@ namespace KDirSign4Lib
                     TsaParameters o = obj as TsaParameters;
                     if (o != null)
                     {
-                        TsaParameters o1 = o;
-                        if (System.String.Equals(username, o1.username))
+                        if (System.String.Equals(username, o.username))
                         {
-                            if (System.String.Equals(password, o1.password))
+                            if (System.String.Equals(password, o.password))
                             {
-                                if (System.String.Equals(url, o1.url))
+                                if (System.String.Equals(url, o.url))
                                 {
-                                    return redirected == o1.redirected;
+                                    return redirected == o.redirected;
                                 }
                                 else
                                     return false;
@@ -168,12 +167,12 @@ namespace KDirSign4Lib
 
             public static TsaParameters Load(String fileName, int redirectDepth = 0)
             {
-                FileIniDataParser iniReader = new FileIniDataParser();
+                FileIniDataParser iniParser = new FileIniDataParser();
                 try
                 {
                     // Any failure here, such as a missing file, lands in the final catch and
                     // yields empty settings.
-                    IniData iniData = iniReader.ReadFile(fileName, Encoding.UTF8);
+                    IniData iniData = iniParser.ReadFile(fileName, Encoding.UTF8);
                     var tsa = iniData["TSA"];
                     String redirPath;
                     // A missing, malformed or undecryptable Redirect value is treated as no
@@ -193,8 +192,8 @@ namespace KDirSign4Lib
                     }
                     // A password that cannot be decrypted becomes empty instead of failing the
                     // load.
-                    string s; try { s = Signer.AesCrypt.DecryptFromBase64(tsa["Password"]); } catch (Exception) { s = ""; }
-                    return new TsaParameters(tsa["Username"], s, tsa["URL"], false);
+                    string decryptedPassword; try { decryptedPassword = Signer.AesCrypt.DecryptFromBase64(tsa["Password"]); } catch (Exception) { decryptedPassword = ""; }
+                    return new TsaParameters(tsa["Username"], decryptedPassword, tsa["URL"], false);
                 }
                 catch (Exception) { return new TsaParameters("", "", "",false); }
             }
@@ -206,11 +205,11 @@ namespace KDirSign4Lib
                 IniData iniData = new IniData();
                 var tsa = iniData["TSA"];
                 // An encryption failure writes an empty Redirect, which Load reads as no redirect.
-                String s0; try { s0 = Signer.AesCrypt.EncryptToBase64(redirectPath); } catch (Exception) { s0 = ""; }
-                tsa["Redirect"] = s0;
-                FileIniDataParser iniReader = new FileIniDataParser();
+                String redirect; try { redirect = Signer.AesCrypt.EncryptToBase64(redirectPath); } catch (Exception) { redirect = ""; }
+                tsa["Redirect"] = redirect;
+                FileIniDataParser iniParser = new FileIniDataParser();
                 // Replaces the whole file, so any URL, user name or password it held is lost.
-                iniReader.WriteFile(fileName, iniData, new UTF8Encoding());
+                iniParser.WriteFile(fileName, iniData, new UTF8Encoding());
             }
             /// <summary>
             /// Saves by default name <see cref="Signer.tsaConfigName"/>
@@ -226,9 +225,9 @@ namespace KDirSign4Lib
                 // Unlike the other writers, an encryption failure here is not caught and
                 // propagates to the caller.
                 tsa["Password"] = Signer.AesCrypt.EncryptToBase64(password);
-                FileIniDataParser iniReader = new FileIniDataParser();
+                FileIniDataParser iniParser = new FileIniDataParser();
                 // Write failures propagate, so the caller can tell the settings were not saved.
-                iniReader.WriteFile(fileName, iniData, new UTF8Encoding());
+                iniParser.WriteFile(fileName, iniData, new UTF8Encoding());
 
 
             }
@@ -248,7 +247,6 @@ namespace KDirSign4Lib
             /// </summary>
             internal static int dd;
 
-            #region Encryption.cs workflow phase 2
             /// <summary>
             /// Encrypts string with AES with <see cref="Utils.securedAsRequired"/>
             /// <seealso cref="Decrypt(byte[])"/>
@@ -256,9 +254,8 @@ namespace KDirSign4Lib
             public static Byte[] Encrypt(String str)
             {
                 Byte[] strBytes = Encoding.UTF8.GetBytes(str);
-                String xy0 = secureAsRequired;
                 // The null argument adds no extra non-secret payload to the output.
-                return AESThenHMAC.SimpleEncryptWithPassword(strBytes, xy0, null);
+                return AESThenHMAC.SimpleEncryptWithPassword(strBytes, secureAsRequired, null);
             }
 
             /// <summary>
@@ -281,11 +278,9 @@ namespace KDirSign4Lib
             /// </summary>
             public static String Decrypt(Byte[] bytes)
             {
-                Byte[] encrypted = bytes;
-                String xy = secureAsRequired;
                 // Throws on malformed input; the callers in Load catch that and use an empty
                 // string.
-                Byte[] strBytes = AESThenHMAC.SimpleDecryptWithPassword(encrypted, xy, 0);
+                Byte[] strBytes = AESThenHMAC.SimpleDecryptWithPassword(bytes, secureAsRequired, 0);
                 return Encoding.UTF8.GetString(strBytes);
             }
 
@@ -295,8 +290,6 @@ namespace KDirSign4Lib
                 return Decrypt(Convert.FromBase64String(str));
             }
 
-
-            #endregion
         }
     }
 }

@@ -84,8 +84,7 @@ namespace KDirSign4Lib
                     UserParameters o = obj as UserParameters;
                     if (o != null)
                     {
-                        UserParameters o1 = o;
-                        return System.String.Equals(thumbprint, o1.thumbprint);
+                        return System.String.Equals(thumbprint, o.thumbprint);
                     }
                     else
                         return false;
@@ -138,10 +137,10 @@ namespace KDirSign4Lib
 
             public static UserParameters Load(String fileName)
             {
-                FileIniDataParser iniReader = new FileIniDataParser();
+                FileIniDataParser iniParser = new FileIniDataParser();
                 try
                 {
-                    IniData iniData = iniReader.ReadFile(fileName, Encoding.UTF8);
+                    IniData iniData = iniParser.ReadFile(fileName, Encoding.UTF8);
                     // A missing Certificate section or key goes to the catch or yields null, and
                     // GetCert then has no thumbprint to look up.
                     return new UserParameters(iniData["Certificate"]["Thumbprint"]);
@@ -159,14 +158,13 @@ namespace KDirSign4Lib
             public void Save(String fileName)
             {
                 IniData iniData = new IniData();
-                var tsa = iniData["Certificate"];
+                var certificate = iniData["Certificate"];
 
-                // A null thumbprint is still written, under the Certificate section despite the
-                // variable name.
-                tsa["Thumbprint"] = thumbprint;
-                FileIniDataParser iniReader = new FileIniDataParser();
+                // A null thumbprint is still written, under the Certificate section.
+                certificate["Thumbprint"] = thumbprint;
+                FileIniDataParser iniParser = new FileIniDataParser();
                 // Write failures propagate, so the caller can tell the settings were not saved.
-                iniReader.WriteFile(fileName, iniData, new UTF8Encoding());
+                iniParser.WriteFile(fileName, iniData, new UTF8Encoding());
             }
     }
     }

@@ -41,18 +41,18 @@ namespace CoreLib {
             KDirSign4Lib.Signer.AesCrypt.dd = 1;
 
             // The TSA settings always sit next to the program, whatever the marker file says.
-            string d = TsaSettingsFile = KDirSign4Lib.Signer.appDirFile("TSASettings.ini");
-            string e = KDirSign4Lib.Signer.appDirFile("usersettings_in_home.txt");
+            TsaSettingsFile = KDirSign4Lib.Signer.appDirFile("TSASettings.ini");
+            string marker = KDirSign4Lib.Signer.appDirFile("usersettings_in_home.txt");
             // Only the marker file's existence counts; its contents are never read.
-            if (File.Exists(e)) {
-                string s = Path.Combine(
+            if (File.Exists(marker)) {
+                string homeDir = Path.Combine(
                     Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData),
                     "KDirSign"
                 );
                 // Creating the folder here means later writes of UserSettings.ini do not fail on a
                 // missing directory; an existing folder is left as is.
-                DirectoryInfo i = Directory.CreateDirectory (s);
-                UserSettingsFile = Path.Combine (s, "UserSettings.ini");
+                Directory.CreateDirectory (homeDir);
+                UserSettingsFile = Path.Combine (homeDir, "UserSettings.ini");
             }
             else
                 UserSettingsFile = KDirSign4Lib.Signer.appDirFile ("UserSettings.ini");
