@@ -174,7 +174,7 @@ public partial class MainWindow
         {
             // The Uri constructor serves only as a check; a null or malformed URL throws and
             // signing stops.
-            var url1 = new Uri(tsaConfig.Url);
+            new Uri(tsaConfig.Url);
         }
         catch
         {
@@ -243,12 +243,12 @@ public partial class MainWindow
             // A failed check is logged here and does not count as an error for CatchError.
             try
             {
-                var tsa = getTimestampToken(tsaResponse);
-                var tsaCert = getTSACert(tsa);
+                var token = getTimestampToken(tsaResponse);
+                var tsaCert = getTSACert(token);
                 // Warns when the TSA certificate ends less than five years after the stamp's
                 // generation time; a certificate ending four years after GenTime triggers the
                 // warning.
-                if (tsa.TimeStampInfo.GenTime.AddYears(5) > tsaCert.NotAfter)
+                if (token.TimeStampInfo.GenTime.AddYears(5) > tsaCert.NotAfter)
                 {
                     AppendLog("\nVarování: Razítko nemá platnost min. 5 let !\n");
                 }
@@ -363,8 +363,7 @@ public static class WPFExtensions
     public static System.Windows.Forms.IWin32Window GetIWin32Window(this System.Windows.Media.Visual visual)
     {
         var source = System.Windows.PresentationSource.FromVisual(visual) as System.Windows.Interop.HwndSource;
-        System.Windows.Forms.IWin32Window win = new OldWindow(source.Handle);
-        return win;
+        return new OldWindow(source.Handle);
     }
 
     /// <summary>

@@ -100,8 +100,7 @@ namespace KDirVerify5Gui
             // Progress reports carry either plain strings, shown in black, or Verifier.Message
             // values, coloured by severity with larger type for the bigger kind.
             worker.ProgressChanged += (_, ea) => {
-                object progress = ea.UserState;
-                switch (progress) {
+                switch (ea.UserState) {
                     case string msg:
                         this.AppendColoredText(msg);
                         break;
