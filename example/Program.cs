@@ -92,7 +92,7 @@ public static class Program
             log.Write("Vyplňte číslo z evidence výsledků ...\n");
             return 1;
         }
-        try { var url1 = new Uri(tsaConfig.Url); }
+        try { new Uri(tsaConfig.Url); }
         catch
         {
             log.Write("Nevyplněná / nepoužitelá URL TSA: '" + tsaConfig.Url + "'");
@@ -125,9 +125,9 @@ public static class Program
             log.Write("Razítko zapsané, kontrola platnosti:\n");
             try
             {
-                var tsa = getTimestampToken(tsaResponse);
-                var tsaCert = getTSACert(tsa);
-                if (tsa.TimeStampInfo.GenTime.AddYears(5) > tsaCert.NotAfter)
+                var token = getTimestampToken(tsaResponse);
+                var tsaCert = getTSACert(token);
+                if (token.TimeStampInfo.GenTime.AddYears(5) > tsaCert.NotAfter)
                 {
                     log.Write("\nVarování: Razítko nemá platnost min. 5 let !\n");
                 }
